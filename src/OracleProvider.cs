@@ -144,7 +144,6 @@ namespace OracleDS {
     public override long GetNextID(DMObject aObject)
     {
       fCommand.CommandText = String.Format(@"select vallevan#sys.GetNextSequenceValue('{0}') as NexID from dual", aObject.Descriptor.FullTableName);
-      Convert.ToInt64(fCommand.ExecuteScalar());
       return Convert.ToInt64(fCommand.ExecuteScalar());
     }
 
