@@ -1,5 +1,6 @@
 using System;
 using System.Data.Common;
+using System.Drawing;
 using System.Windows.Forms;
 
 namespace OracleDS {
@@ -15,12 +16,13 @@ namespace OracleDS {
       fProvider = aProvider;
       fBuilder.ConnectionString = aProvider.ConnectionString;
       Text = "Connection";
+      ClientSize = new Size(280, 135);
       edtDataSource = AddField("Data source", "Data Source");
       edtUserName = AddField("User name", "User Id");
       edtPassword = AddField("Password", "Password");
       edtPassword.UseSystemPasswordChar = true;
-      Button btnOK = new Button { Text = "OK", Left = 90, Top = 100 };
-      Button btnCancel = new Button { Text = "Cancel", Left = 175, Top = 100, DialogResult = DialogResult.Cancel };
+      Button btnOK = new Button { Text = "OK", Left = 110, Top = 100 };
+      Button btnCancel = new Button { Text = "Cancel", Left = 195, Top = 100, DialogResult = DialogResult.Cancel };
       btnOK.Click += btnOK_Click;
       Controls.Add(btnOK);
       Controls.Add(btnCancel);
@@ -33,7 +35,7 @@ namespace OracleDS {
       object value;
       fBuilder.TryGetValue(aKey, out value);
       int top = 10 + Controls.Count * 15;
-      TextBox edt = new TextBox { Left = 90, Top = top, Width = 160, Text = value as string };
+      TextBox edt = new TextBox { Left = 110, Top = top, Width = 160, Text = value as string };
       Controls.Add(new Label { Text = aLabel, Left = 10, Top = top + 3 });
       Controls.Add(edt);
       return edt;

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Data.OracleClient;
 using System.IO;
 using System.Linq;
-using Kernel.Data;
 using Kernel.Description;
 
 namespace Kernel.Data {
@@ -31,7 +30,7 @@ namespace Kernel.Description {
     public string Column { get; }
     public Type ValueType { get; }
     public int Index { get; set; }
-    public bool IsBinaryData => ValueType.IsSubclassOf(typeof(BinaryData));
+    public bool IsBinaryData => ValueType.IsSubclassOf(typeof(Data.BinaryData));
   }
 
   public class RelationShip
@@ -105,9 +104,7 @@ namespace Kernel {
     public object GetSourceValue(int aIndex, bool aSource) => fValues[aIndex];
     public void SetValue(int aIndex, object aValue) => fValues[aIndex] = aValue;
     public object GetValue(string aCode) => fValues[Descriptor.Attributes.First(a => a.Code == aCode).Index];
-
-    public Link GetLink(RelationShip aRelationShip) =>
-      fLinks.TryGetValue(aRelationShip, out Link link) ? link : fLinks[aRelationShip] = new Link();
+    public Link GetLink(RelationShip aRelationShip) => fLinks.TryGetValue(aRelationShip, out Link link) ? link : fLinks[aRelationShip] = new Link();
   }
 
   public abstract class CustomProvider
@@ -119,8 +116,8 @@ namespace Kernel {
     protected CustomProvider(DataManager aOwner) { Owner = aOwner; }
 
     public DataManager Owner { get; }
-    public string ConnectionString { get { return GetConnectionString(); } set { SetConnectionString(value); } }
-    public bool Connected { get { return GetConnected(); } set { SetConnected(value); } }
+    public string ConnectionString { get => GetConnectionString(); set => SetConnectionString(value); }
+    public bool Connected { get => GetConnected(); set => SetConnected(value); }
 
     protected virtual string GetConnectionString() => "";
     protected abstract void SetConnectionString(string aValue);
@@ -135,7 +132,6 @@ namespace Kernel {
     protected abstract void SetInfo(string aCode, Stream aData);
 
     public void SaveData(DMObject aObject) { InternalSaveData(aObject); aObject.Status = eObjectStatus.Saved; }
-
     public void DeleteData(DMObject aObject) => InternalDeleteData(aObject);
     public bool ReadInfo(string aCode, Stream aData) => GetInfo(aCode, aData);
     public void WriteInfo(string aCode, Stream aData) => SetInfo(aCode, aData);
@@ -151,7 +147,7 @@ namespace Kernel {
       foreach (var attr in attributes) {
         object value = GetValue(attr.Index, attr.ValueType);
         if (attr.IsBinaryData) {
-          ((BinaryData)aObject.GetValue(attr.Code)).Data = (byte[])value;
+          ((Data.BinaryData)aObject.GetValue(attr.Code)).Data = (byte[])value;
         } else {
           aObject.SetValue(attr.Index, value);
         }
