@@ -147,7 +147,7 @@ namespace Kernel {
       foreach (var attr in attributes) {
         object value = GetValue(attr.Index, attr.ValueType);
         if (attr.IsBinaryData) {
-          ((Data.BinaryData)aObject.GetValue(attr.Code)).Data = (byte[])value;
+          ((Data.BinaryData)aObject.GetSourceValue(attr.Index, true)).Data = (byte[])value;
         } else {
           aObject.SetValue(attr.Index, value);
         }
