@@ -50,13 +50,13 @@ namespace OracleDS {
         case TypeCode.DateTime:
           var str = @"To_Date('{0}', 'dd.mm.yyyy hh24:mi:ss')";
           var value = (DateTime)aValue;
-          return String.Format(str, value.ToString("dd.MM.yyyy HH:mm:ss"));
+          return String.Format(str, value.ToString("dd.MM.yyyy HH:mm:ss", CultureInfo.InvariantCulture));
         default:
           if (aType.Equals(typeof(Picture))) {
             return @"EMPTY_BLOB()";
           } else if (aType.Equals(typeof(RTFText))) {
             return @"EMPTY_CLOB()";
-          } else if (aType.Equals(typeof(TimeSpan))) {
+          } else if (aType.Equals(typeof(TimeSpan)) && aValue != null) {
             return ((TimeSpan)aValue).TotalSeconds.ToString(CultureInfo.InvariantCulture);
           } else if (oracleValue != null) {
             result = oracleValue.ToString();
@@ -224,29 +224,29 @@ namespace OracleDS {
         if (fields == "ID") return;
         fCommand.CommandText = String.Format("select {0} from {1} where ID = {2}", fields, aObject.Descriptor.FullTableName, aObject.ID);
         fReader = fCommand.ExecuteReader();
-        fields = String.Empty;
+        try {
+          fields = String.Empty;
 
-        byte[] bytes;
-        OracleType format;
-        foreach (Attribute attr in aObject.Descriptor.Attributes) {
+          byte[] bytes;
+          OracleType format;
+          foreach (Attribute attr in aObject.Descriptor.Attributes) {
 
-          if (attr.IsBinaryData) {
-            if (fields != String.Empty) fields += ", ";
-            fields += String.Format("{0} = :{0}", attr.Column);
-            bytes = (aObject.GetValue(((CustomDescription)attr).Code) as BinaryData).GetArray();
-            format = fReader.GetDataTypeName(fReader.GetOrdinal(attr.Column)) == "BLOB" ? OracleType.Blob : OracleType.Clob;
+            if (attr.IsBinaryData) {
+              if (fields != String.Empty) fields += ", ";
+              fields += String.Format("{0} = :{0}", attr.Column);
+              bytes = (aObject.GetValue(((CustomDescription)attr).Code) as BinaryData).GetArray();
+              format = fReader.GetDataTypeName(fReader.GetOrdinal(attr.Column)) == "BLOB" ? OracleType.Blob : OracleType.Clob;
 
-            if(format == OracleType.Clob) {
-              var enc = new UnicodeEncoding();
-              (fCommand as OracleCommand).Parameters.Add(attr.Column, format).Value = enc.GetChars(bytes);
-            } else {
-              (fCommand as OracleCommand).Parameters.Add(attr.Column, format, bytes.Length).Value = bytes;
+              if(format == OracleType.Clob) {
+                var enc = new UnicodeEncoding();
+                (fCommand as OracleCommand).Parameters.Add(attr.Column, format).Value = enc.GetChars(bytes);
+              } else {
+                (fCommand as OracleCommand).Parameters.Add(attr.Column, format, bytes.Length).Value = bytes;
+              }
             }
           }
-        }
-        s = String.Format("update {0} set {1} where ID = {2}", aObject.Descriptor.FullTableName, fields, aObject.ID);
-        fCommand.CommandText = s;
-        try {
+          s = String.Format("update {0} set {1} where ID = {2}", aObject.Descriptor.FullTableName, fields, aObject.ID);
+          fCommand.CommandText = s;
           fCommand.ExecuteNonQuery();
         }
         finally {
@@ -315,8 +315,11 @@ namespace OracleDS {
       byte[] bytes = new byte[aData.Length];
       aData.Read(bytes, 0, bytes.Length);
       (fCommand as OracleCommand).Parameters.Add("BValue", OracleType.Blob, bytes.Length).Value = bytes;
-      fCommand.ExecuteNonQuery();
-      fCommand.Parameters.Clear();
+      try {
+        fCommand.ExecuteNonQuery();
+      } finally {
+        fCommand.Parameters.Clear();
+      }
     }
   }
 }

@@ -44,7 +44,7 @@ public class OracleProviderTests
     Assert.Equal(customer.ID + 1, fProvider.GetNextID(customer));
     fProvider.SaveData(customer);
     Assert.Equal(Values(customer), Load(Customer, customer.ID));
-    customer.SetValue(0, null);
+    customer.SetValue(5, null);
     customer.SetValue(2, -0.25);
     fProvider.SaveData(customer);
     Assert.Equal(Values(customer), Load(Customer, customer.ID));
