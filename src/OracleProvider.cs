@@ -45,8 +45,7 @@ namespace OracleDS {
           oracleValue = new OracleString(aValue.ToString().Replace(@"'", @"''"));
           return "'" + oracleValue.ToString() + "'";
         case TypeCode.Boolean:
-          byte val2 = (aValue as IConvertible).ToByte(CultureInfo.InvariantCulture);
-          return val2.ToString();
+          return (aValue as IConvertible).ToByte(CultureInfo.InvariantCulture).ToString();
         case TypeCode.DateTime:
           var str = @"To_Date('{0}', 'dd.mm.yyyy hh24:mi:ss')";
           var value = (DateTime)aValue;
