@@ -142,7 +142,7 @@ namespace OracleDS {
 
     public override long GetNextID(DMObject aObject)
     {
-      fCommand.CommandText = String.Format(@"select vallevan#sys.GetNextSequenceValue('{0}') as NexID from dual", aObject.Descriptor.FullTableName);
+      fCommand.CommandText = String.Format(@"select vallevan#sys.GetNextSequenceValue('{0}') as NextID from dual", aObject.Descriptor.FullTableName);
       return Convert.ToInt64(fCommand.ExecuteScalar());
     }
 
